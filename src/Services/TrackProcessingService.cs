@@ -92,3 +92,36 @@ public class TrackProcessedEventArgs : EventArgs
         SeparationSuccess = separationSuccess;
     }
 }
+
+/// <summary>
+/// Fase di elaborazione di una traccia
+/// </summary>
+public enum ProcessingStage
+{
+    Queued,
+    SeparatingTracks,
+    SearchingLyrics,
+    SyncingLyrics,
+    Completed,
+    Error
+}
+
+/// <summary>
+/// Elaborazione in background delle tracce: separazione, ricerca e sincronizzazione testi
+/// </summary>
+public interface ITrackProcessingService
+{
+    event EventHandler<ProcessingProgressEventArgs>? ProcessingProgress;
+    event EventHandler<TrackProcessedEventArgs>? TrackProcessed;
+    event EventHandler<bool>? PauseStateChanged;
+
+    bool IsProcessing { get; }
+    bool IsPaused { get; }
+    int PendingCount { get; }
+
+    void Pause();
+    void Resume();
+    Task ProcessTrackAsync(int trackId, CancellationToken cancellationToken = default);
+    Task ReprocessLyricsAsync(int trackId, CancellationToken cancellationToken = default);
+    Task ProcessPendingTracksAsync(CancellationToken cancellationToken = default);
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
@@ -254,15 +255,24 @@ public partial class MainWindowViewModel : ViewModelBase
     private void OnCurrentTrackChanged(object? sender, CurrentTrackChangedEventArgs e)
     {
         // A null current track means the queue is empty, so the player is hidden and expanded mode
-        // is left as it was.
-        IsPlayerVisible = (e.CurrentTrack != null);
-        if (e.CurrentTrack != null)
+        // is left as it was. Auto-advance raises this on a background thread.
+        Dispatcher.UIThread.Post(() =>
         {
-            IsExpandedKaraokeMode = true;
-        }
+            IsPlayerVisible = (e.CurrentTrack != null);
+            if (e.CurrentTrack != null)
+            {
+                IsExpandedKaraokeMode = true;
+            }
+        });
     }
 
     private void OnPlayerStateChanged(object? sender, PlaybackStateChangedEventArgs e)
+    {
+        // The player raises state changes on its own threads.
+        Dispatcher.UIThread.Post(() => OnPlayerStateChangedOnUiThread(e));
+    }
+
+    private void OnPlayerStateChangedOnUiThread(PlaybackStateChangedEventArgs e)
     {
         IsPlayerVisible = (_queueService.CurrentTrack != null);
         

@@ -13,4 +13,12 @@ public abstract class ViewModelBase : ObservableObject
     protected ViewModelBase()
     {
     }
+
+    /// <summary>
+    /// Formatta una durata come m:ss, o h:mm:ss oltre l'ora
+    /// </summary>
+    protected static string FormatTime(TimeSpan time)
+    {
+        return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss") : time.ToString(@"m\:ss");
+    }
 }

@@ -95,3 +95,12 @@ public class CurrentTrackChangedEventArgs : EventArgs
         CurrentIndex = currentIndex;
     }
 }
+
+public enum PlaybackState
+{
+    Stopped,
+    Loading,
+    Playing,
+    Paused,
+    Error
+}

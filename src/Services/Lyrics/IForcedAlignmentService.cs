@@ -69,6 +69,16 @@ public enum ForcedAlignmentStatus
     /// Non configurato o non disponibile
     /// </summary>
     NotInstalled,
+
+    /// <summary>
+    /// Modello non ancora scaricato
+    /// </summary>
+    NotReady,
+
+    /// <summary>
+    /// Download del modello in corso
+    /// </summary>
+    DownloadingModel,
     
     /// <summary>
     /// Pronto all'uso
@@ -115,4 +125,18 @@ public class ForcedAlignmentProgressEventArgs : EventArgs
     /// Messaggio di stato
     /// </summary>
     public string Message { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Allineamento dei testi alla traccia vocale
+/// </summary>
+public interface IForcedAlignmentService
+{
+    ForcedAlignmentStatus Status { get; }
+
+    event EventHandler<ForcedAlignmentProgressEventArgs>? Progress;
+
+    Task<bool> IsModelAvailableAsync();
+    Task DownloadModelAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default);
+    Task<ForcedAlignmentResult> AlignLyricsAsync(string vocalTrackPath, string plainLyrics, CancellationToken cancellationToken = default);
 }

@@ -78,3 +78,28 @@ public class LyricLineData
     /// </summary>
     public string Text { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Qualità della sincronizzazione dei testi
+/// </summary>
+public enum SyncQuality
+{
+    None,
+    NotSynced,
+    Poor,
+    Acceptable,
+    Good,
+    Excellent
+}
+
+/// <summary>
+/// Ricerca di testi sincronizzati
+/// </summary>
+public interface ILyricsSearchService
+{
+    Task<LyricsSearchResult> SearchLyricsAsync(
+        string title,
+        string artist,
+        long durationMs,
+        CancellationToken cancellationToken = default);
+}

@@ -13,7 +13,7 @@ public partial class LyricsSearchService : ILyricsSearchService
 {
     private readonly HttpClient _httpClient;
     private readonly ILogger _logger;
-    private const string LrcLibBaseUrl = "https://lrclib.net/api";
+    private static readonly string LrcLibBaseUrl = Environment.GetEnvironmentVariable("TOSING_LRCLIB_URL") ?? "https://lrclib.net/api";
     /// <summary>
     /// Used only by the second fuzzy tier.
     /// </summary>

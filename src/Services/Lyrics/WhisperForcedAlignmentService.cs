@@ -61,7 +61,7 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
             Directory.CreateDirectory(_modelsFolder);
 
             // Scarica il modello usando l'API di Whisper.net Ggml
-            using var modelStream = await WhisperGgmlDownloader.GetGgmlModelAsync(GgmlType.Base);
+            using var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(GgmlType.Base);
 
             // Salva su file
             var tempPath = _modelPath + ".tmp";

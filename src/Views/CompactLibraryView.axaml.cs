@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace ToSing.Views;
+
+public partial class CompactLibraryView : UserControl
+{
+    public CompactLibraryView()
+    {
+        InitializeComponent();
+    }
+}

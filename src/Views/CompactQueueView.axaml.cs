@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace ToSing.Views;
+
+public partial class CompactQueueView : UserControl
+{
+    public CompactQueueView()
+    {
+        InitializeComponent();
+    }
+}
