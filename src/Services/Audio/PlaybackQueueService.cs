@@ -218,15 +218,15 @@ public class PlaybackQueueService : IPlaybackQueueService
 
         await using var db = await _dbContextFactory.CreateDbContextAsync();
 
-        // Update positions in database
-        var queueItems = await db.QueueItems.ToListAsync();
-        for (int i = 0; i < _queue.Count; i++)
+        // Update positions in database; rows are moved by position, since a track can be queued
+        // more than once.
+        var queueItems = await db.QueueItems.OrderBy(q => q.Position).ToListAsync();
+        var movedItem = queueItems[fromPosition];
+        queueItems.RemoveAt(fromPosition);
+        queueItems.Insert(toPosition, movedItem);
+        for (int i = 0; i < queueItems.Count; i++)
         {
-            var item = queueItems.FirstOrDefault(q => q.TrackId == _queue[i].Id);
-            if (item != null)
-            {
-                item.Position = i;
-            }
+            queueItems[i].Position = i;
         }
 
         await db.SaveChangesAsync();
