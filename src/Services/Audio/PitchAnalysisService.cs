@@ -147,6 +147,16 @@ public class PitchAnalysisService : IPitchAnalysisService, IDisposable
                     // 50 ms at this format is 2205 samples, or 4410 bytes per buffer.
                     waveInEventType.GetProperty("BufferMilliseconds")?.SetValue(_waveIn, 50);
 
+                    // Each captured buffer reaches OnDataAvailable through the DataAvailable event.
+                    var dataAvailableEvent = waveInEventType.GetEvent("DataAvailable");
+                    if (dataAvailableEvent?.EventHandlerType != null)
+                    {
+                        var handlerMethod = typeof(PitchAnalysisService).GetMethod(nameof(OnWaveInDataAvailable),
+                            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+                        dataAvailableEvent.AddEventHandler(_waveIn,
+                            Delegate.CreateDelegate(dataAvailableEvent.EventHandlerType, this, handlerMethod));
+                    }
+
                     // Start recording
                     waveInEventType.GetMethod("StartRecording")?.Invoke(_waveIn, null);
                     _isRunning = true;
@@ -187,6 +197,20 @@ public class PitchAnalysisService : IPitchAnalysisService, IDisposable
         }
 
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Reads NAudio's WaveInEventArgs (Buffer, BytesRecorded) by reflection, like the rest of the
+    /// capture code.
+    /// </summary>
+    private void OnWaveInDataAvailable(object? sender, EventArgs e)
+    {
+        var argsType = e.GetType();
+        if (argsType.GetProperty("Buffer")?.GetValue(e) is byte[] buffer &&
+            argsType.GetProperty("BytesRecorded")?.GetValue(e) is int bytesRecorded)
+        {
+            OnDataAvailable(buffer, bytesRecorded);
+        }
     }
 
     private void OnDataAvailable(byte[] buffer, int bytesRecorded)
@@ -255,6 +279,57 @@ public class PitchAnalysisService : IPitchAnalysisService, IDisposable
         for (int i = 0; i < samples.Length; i++)
         {
             samples[i] = BitConverter.ToInt16(buffer, i * 2) / 32768f;
+        }
+
+        // Normalised autocorrelation over the singing range, 80 Hz to 1000 Hz at 44.1 kHz: at
+        // 440 Hz the strongest lag is 100 samples (44100 / 100 = 441 Hz before interpolation).
+        const int sampleRate = 44100;
+        int minLag = sampleRate / 1000;
+        int maxLag = Math.Min(sampleRate / 80, samples.Length / 2);
+        if (maxLag <= minLag)
+        {
+            return 0;
+        }
+
+        var correlation = new double[maxLag + 2];
+        for (int lag = minLag - 1; lag <= maxLag + 1; lag++)
+        {
+            double sum = 0, energyHead = 0, energyTail = 0;
+            for (int i = 0; i + lag < samples.Length; i++)
+            {
+                sum += samples[i] * samples[i + lag];
+                energyHead += samples[i] * samples[i];
+                energyTail += samples[i + lag] * samples[i + lag];
+            }
+            correlation[lag] = sum / Math.Sqrt(energyHead * energyTail + 1e-12);
+        }
+
+        double strongest = 0;
+        for (int lag = minLag; lag <= maxLag; lag++)
+        {
+            strongest = Math.Max(strongest, correlation[lag]);
+        }
+
+        // Below 0.5 the frame has no clear period (noise or a chord).
+        if (strongest < 0.5)
+        {
+            return 0;
+        }
+
+        // The first peak close to the strongest is the period; later ones are its multiples,
+        // which would read an octave or more too low.
+        for (int lag = minLag; lag <= maxLag; lag++)
+        {
+            if (correlation[lag] >= 0.9 * strongest &&
+                correlation[lag] >= correlation[lag - 1] && correlation[lag] >= correlation[lag + 1])
+            {
+                // Parabolic interpolation between neighbouring lags refines the period below one
+                // sample, which at 440 Hz is about 4 Hz, or 16 cents.
+                double before = correlation[lag - 1], peak = correlation[lag], after = correlation[lag + 1];
+                double curvature = before - 2 * peak + after;
+                double shift = curvature == 0 ? 0 : 0.5 * (before - after) / curvature;
+                return (float)(sampleRate / (lag + shift));
+            }
         }
 
         return 0;
