@@ -21,6 +21,7 @@ public partial class LibraryViewModel : ViewModelBase
     private readonly ITrackProcessingService _processingService;
     private readonly ILogger _logger;
     private List<TrackViewModel> _allTracks = new();
+    private bool _reloadRequested;
 
     [ObservableProperty]
     private TrackViewModel? _selectedTrack;
@@ -57,30 +58,46 @@ public partial class LibraryViewModel : ViewModelBase
         _logger = Log.ForContext<LibraryViewModel>();
 
         // Watcher and processing raise their events on background threads.
-        libraryWatcher.TrackDiscovered += (_, _) => Dispatcher.UIThread.Post(() => LoadTracksCommand.Execute(null));
-        libraryWatcher.TrackRemoved += (_, _) => Dispatcher.UIThread.Post(() => LoadTracksCommand.Execute(null));
+        libraryWatcher.TrackDiscovered += (_, _) => Dispatcher.UIThread.Post(RequestReload);
+        libraryWatcher.TrackRemoved += (_, _) => Dispatcher.UIThread.Post(RequestReload);
         libraryWatcher.ScanProgress += (_, e) =>
         {
             if (e.IsComplete)
-                Dispatcher.UIThread.Post(() => LoadTracksCommand.Execute(null));
+                Dispatcher.UIThread.Post(RequestReload);
         };
-        _processingService.TrackProcessed += (_, _) => Dispatcher.UIThread.Post(() => LoadTracksCommand.Execute(null));
+        _processingService.TrackProcessed += (_, _) => Dispatcher.UIThread.Post(RequestReload);
+    }
+
+    /// <summary>
+    /// Requests that arrive while a load runs (a scan discovers many tracks) make one more load.
+    /// </summary>
+    private void RequestReload()
+    {
+        if (LoadTracksCommand.IsRunning)
+            _reloadRequested = true;
+        else
+            LoadTracksCommand.Execute(null);
     }
 
     partial void OnSearchQueryChanged(string value) => ApplyFilter();
     partial void OnShowOnlyKaraokeChanged(bool value) => ApplyFilter();
     partial void OnSortOptionChanged(object? value) => ApplyFilter();
 
-    [RelayCommand(AllowConcurrentExecutions = true)]
+    [RelayCommand]
     private async Task LoadTracksAsync()
     {
         IsLoading = true;
         try
         {
-            await using var db = await _dbContextFactory.CreateDbContextAsync();
-            var tracks = await db.Tracks.AsNoTracking().ToListAsync();
-            _allTracks = tracks.Select(t => new TrackViewModel(t)).ToList();
-            ApplyFilter();
+            do
+            {
+                _reloadRequested = false;
+                await using var db = await _dbContextFactory.CreateDbContextAsync();
+                var tracks = await db.Tracks.AsNoTracking().ToListAsync();
+                _allTracks = tracks.Select(t => new TrackViewModel(t)).ToList();
+                ApplyFilter();
+            }
+            while (_reloadRequested);
         }
         catch (Exception ex)
         {

@@ -21,6 +21,13 @@ public class PlaybackTests
         return host;
     }
 
+    private static async Task QueueUnoAndDue(TestHost host)
+    {
+        var library = host.Get<LibraryViewModel>();
+        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Uno"));
+        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Due"));
+    }
+
     [AvaloniaFact]
     public async Task Play_now_plays_with_vocals_follows_the_lyrics_and_obeys_the_controls()
     {
@@ -67,9 +74,7 @@ public class PlaybackTests
         using var host = await HostWithTracks(("Uno", 5), ("Due", 5));
         var player = host.Get<PlayerViewModel>();
         var queue = host.Get<IPlaybackQueueService>();
-        var library = host.Get<LibraryViewModel>();
-        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Uno"));
-        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Due"));
+        await QueueUnoAndDue(host);
         await queue.PlayFromQueueAsync(0);
         await TestHost.WaitFor(() => player.IsPlaying);
         Assert.False(player.HasLyrics);
@@ -100,9 +105,7 @@ public class PlaybackTests
         using var host = await HostWithTracks(("Uno", 2), ("Due", 2));
         var player = host.Get<PlayerViewModel>();
         var queue = host.Get<IPlaybackQueueService>();
-        var library = host.Get<LibraryViewModel>();
-        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Uno"));
-        await library.AddToQueueCommand.ExecuteAsync(library.Tracks.Single(t => t.Title == "Due"));
+        await QueueUnoAndDue(host);
 
         await queue.PlayFromQueueAsync(0);
         await TestHost.WaitFor(() => player.CurrentTitle == "Due" && player.IsPlaying);
