@@ -84,7 +84,7 @@ public partial class App : Application
     /// <summary>
     /// Carica libreria e coda salvata, poi avvia il watcher della cartella musicale
     /// </summary>
-    public static async Task StartAsync(IServiceProvider services)
+    private static async Task StartAsync(IServiceProvider services)
     {
         try
         {
