@@ -1,9 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using ToSing.Data;
 using ToSing.Services;
 using ToSing.Services.Audio;
 using ToSing.ViewModels;
+using ToSing.Views;
 
 namespace ToSing.Tests;
 
@@ -39,6 +45,19 @@ public class QueueTests
         await queue.RemoveItemCommand.ExecuteAsync(queue.Items[0]);
         await TestHost.WaitFor(() => queue.Items.Count == 2);
         Assert.Equal(new[] { (1, "Tre"), (2, "Uno") }, queue.Items.Select(i => (i.Position, i.Title)));
+
+        // A double press on an empty part of a row, away from its text, plays that row.
+        var window = new Window { Width = 900, Height = 600, Content = new QueueView { DataContext = queue } };
+        window.Show();
+        var row = window.GetVisualDescendants().OfType<ListBoxItem>().First();
+        var point = row.TranslatePoint(new Point(row.Bounds.Width * 0.6, row.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        await TestHost.WaitFor(() => host.Get<IPlaybackQueueService>().CurrentIndex == 0);
+        Assert.True(queue.Items[0].IsPlaying);
+        window.Close();
 
         host.Restart();
         await host.Get<IPlaybackQueueService>().LoadQueueAsync();
