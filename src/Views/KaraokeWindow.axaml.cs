@@ -17,6 +17,9 @@ namespace ToSing.Views
       InitializeComponent();
       this.KeyDown += OnKeyDown;
       this.DataContextChanged += OnDataContextChanged;
+      // The window itself takes the keyboard focus when it opens, so Space and Escape reach OnKeyDown at once.
+      Focusable = true;
+      this.Opened += (_, _) => Focus();
     }
 
     private void OnDataContextChanged(object? sender, EventArgs e)

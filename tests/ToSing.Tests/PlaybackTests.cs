@@ -1,6 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using ToSing.Services;
 using ToSing.Services.Audio;
 using ToSing.ViewModels;
@@ -58,6 +60,10 @@ public class PlaybackTests
         await TestHost.WaitFor(() => host.Settings.GetIntAsync("VocalsVolume", 0).Result == 40);
         Assert.Equal(50, await host.Settings.GetIntAsync("MasterVolume", 0));
 
+        // The main window's full-screen button holds the focus when the karaoke window opens.
+        var mainWindow = new MainWindow { DataContext = main };
+        mainWindow.Show();
+        mainWindow.GetVisualDescendants().OfType<Button>().Single(b => b.Command == main.OpenFullscreenPlayerCommand).Focus();
         var window = new KaraokeWindow { DataContext = main };
         window.Show();
         window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
