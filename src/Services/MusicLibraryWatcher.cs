@@ -133,6 +133,10 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
     private FileSystemWatcher? _fileWatcher;
     private System.Threading.Timer? _scanTimer;
     private CancellationTokenSource? _cts;
+    /// <summary>
+    /// Held for a whole scan, so two scans never insert the same new files.
+    /// </summary>
+    private readonly SemaphoreSlim _scanLock = new(1, 1);
     private bool _isRunning;
     private bool _disposed;
     
@@ -184,7 +188,9 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
             return;
 
         // Linked source so both the caller's token and StopAsync can cancel timer-driven scans;
-        // the timer callback reads _cts.Token, so it must exist before the timer is built.
+        // the timer callback reads _cts.Token, so it must exist before the timer is built. The
+        // source of the previous start is disposed here, releasing its link to the caller's token.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _isRunning = true;
 
@@ -210,8 +216,8 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
         // Avvia scansione periodica
         var intervalMinutes = await _settingsService.GetIntAsync("ScanIntervalMinutes", 5);
         // Due time zero runs the first scan immediately; with the default of 5 minutes later scans
-        // follow every 5 minutes. The callback is async void in effect, so a scan still running
-        // when the next tick fires is not awaited and two scans can overlap.
+        // follow every 5 minutes. The callback is async void in effect; a scan still running when
+        // the next tick fires makes that tick's scan wait for it (see ScanNowAsync).
         _scanTimer = new System.Threading.Timer(
             async _ => await ScanNowAsync(_cts.Token),
             null,
@@ -244,6 +250,7 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
     /// </summary>
     public async Task ScanNowAsync(CancellationToken cancellationToken = default)
     {
+        await _scanLock.WaitAsync();
         try
         {
             var musicFolder = await _settingsService.GetMusicFolderAsync();
@@ -273,11 +280,9 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
 
             foreach (var filePath in files)
             {
-                // Breaking out still runs the removal loop below, so tracks for files not yet
-                // visited on this pass are removed as missing unless the cancelled
-                // SaveChangesAsync throws first.
-                if (cancellationToken.IsCancellationRequested)
-                    break;
+                // A cancelled pass ends here, before the removal loop below, so tracks for files
+                // not yet visited are not reported or removed as missing.
+                cancellationToken.ThrowIfCancellationRequested();
 
                 try
                 {
@@ -320,6 +325,10 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
                     // A file that failed to read is kept out of the deletion pass, so a transient
                     // read error does not drop its track; it is also not counted in processed.
                     existingTracks.Remove(filePath);
+                    // A new track whose save failed leaves the context, so later saves do not
+                    // fail on it again.
+                    foreach (var entry in db.ChangeTracker.Entries<Track>().Where(e => e.State == EntityState.Added).ToList())
+                        entry.State = EntityState.Detached;
                     _logger.Error(ex, "Errore durante l'elaborazione del file: {FilePath}", filePath);
                 }
             }
@@ -335,7 +344,7 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
             await db.SaveChangesAsync(cancellationToken);
 
             // The final report uses an empty CurrentFile with IsComplete true; processed can be
-            // lower than TotalFiles when files failed or the scan was cancelled.
+            // lower than TotalFiles when files failed.
             ScanProgress?.Invoke(this, new ScanProgressEventArgs(files.Count, processed, "", true));
 
             _logger.Information("Scansione completata. Elaborati {Count} file, {NewCount} nuovi", 
@@ -347,6 +356,10 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
         catch (Exception ex)
         {
             _logger.Error(ex, "Errore durante la scansione della libreria");
+        }
+        finally
+        {
+            _scanLock.Release();
         }
     }
 
@@ -391,11 +404,15 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
             // Truncates toward zero, e.g. 215.9876 s gives 215987 ms.
             track.DurationMs = (long)file.Properties.Duration.TotalMilliseconds;
 
-            // Estrai cover art
+            // Estrai cover art; a file without one clears the stored one
             if (file.Tag.Pictures.Length > 0)
             {
                 var picture = file.Tag.Pictures[0];
                 track.CoverArt = Convert.ToBase64String(picture.Data.Data);
+            }
+            else
+            {
+                track.CoverArt = null;
             }
         }
         catch (Exception ex)

@@ -13,6 +13,10 @@ namespace ToSing.Views;
 public partial class ExpandedKaraokeView : UserControl
 {
     private int _lastScrolledIndex = -1;
+    /// <summary>
+    /// The player whose changes this view follows, so a new data context can leave it.
+    /// </summary>
+    private PlayerViewModel? _player;
 
     public ExpandedKaraokeView()
     {
@@ -22,8 +26,11 @@ public partial class ExpandedKaraokeView : UserControl
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
     {
-        if (DataContext is MainWindowViewModel vm)
-            vm.PlayerViewModel.PropertyChanged += OnPlayerViewModelPropertyChanged;
+        if (_player != null)
+            _player.PropertyChanged -= OnPlayerViewModelPropertyChanged;
+        _player = (DataContext as MainWindowViewModel)?.PlayerViewModel;
+        if (_player != null)
+            _player.PropertyChanged += OnPlayerViewModelPropertyChanged;
     }
 
     private void OnPlayerViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)

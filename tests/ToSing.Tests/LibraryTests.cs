@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Microsoft.EntityFrameworkCore;
 using ToSing.Data;
+using ToSing.Data.Entities;
 using ToSing.Services;
 using ToSing.Services.Audio;
 using ToSing.ViewModels;
@@ -62,6 +63,45 @@ public class LibraryTests
         await using var db = await host.Get<IDbContextFactory<ToSingDbContext>>().CreateDbContextAsync();
         var track = await db.Tracks.SingleAsync();
         Assert.Equal(("Uno bis", 2000L), (track.Title, track.DurationMs / 1000 * 1000));
+    }
+
+    [Fact]
+    public async Task Scans_take_turns_and_outlast_a_failed_save_and_a_cancel()
+    {
+        using var host = new TestHost();
+        foreach (var name in new[] { "a", "b", "c" })
+            host.WriteWav(name + ".wav", 1, Array.Empty<(double, double)>(), name, "X");
+        await host.Settings.SetValueAsync("MusicFolderPath", host.MusicFolder);
+        var watcher = host.Get<IMusicLibraryWatcher>();
+        var factory = host.Get<IDbContextFactory<ToSingDbContext>>();
+        int Count() { using var db = factory.CreateDbContext(); return db.Tracks.Count(); }
+
+        // Another writer stores the first file while it is scanned: its save fails, the rest are saved.
+        EventHandler<ScanProgressEventArgs> storeFirst = (_, e) =>
+        {
+            using var db = factory.CreateDbContext();
+            if (e.ProcessedFiles > 0 || db.Tracks.Any()) return;
+            db.Tracks.Add(new Track { OriginalFilePath = e.CurrentFile, Title = "Altro" });
+            db.SaveChanges();
+        };
+        watcher.ScanProgress += storeFirst;
+        await watcher.ScanNowAsync();
+        watcher.ScanProgress -= storeFirst;
+        Assert.Equal(3, Count());
+
+        // Two scans at once run one after the other.
+        var reports = new List<bool>();
+        watcher.ScanProgress += (_, e) => { lock (reports) reports.Add(e.IsComplete); };
+        await Task.WhenAll(watcher.ScanNowAsync(), watcher.ScanNowAsync());
+        Assert.Equal(new[] { false, false, false, true, false, false, false, true }, reports);
+
+        // A scan cancelled at its first file reports and removes none of the files it did not reach.
+        using var cts = new CancellationTokenSource();
+        var removed = 0;
+        watcher.TrackRemoved += (_, _) => removed++;
+        watcher.ScanProgress += (_, _) => cts.Cancel();
+        await watcher.ScanNowAsync(cts.Token);
+        Assert.Equal((0, 3), (removed, Count()));
     }
 
     [Fact]

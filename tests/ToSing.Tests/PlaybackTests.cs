@@ -121,6 +121,11 @@ public class PlaybackTests
         await TestHost.WaitFor(() => player.IsPlaying);
         await TestHost.WaitFor(() => !player.IsPlaying);
         await Task.Delay(500);
-        Assert.Equal(("Uno", 0, PlaybackState.Stopped), (player.CurrentTitle, queue.CurrentIndex, host.Get<IAudioPlayerService>().State));
+        var audio = host.Get<IAudioPlayerService>();
+        Assert.Equal(("Uno", 0, PlaybackState.Stopped), (player.CurrentTitle, queue.CurrentIndex, audio.State));
+
+        // Play after the end, without reloading, starts the track again.
+        await audio.PlayAsync();
+        await TestHost.WaitFor(() => audio.CurrentPosition.TotalSeconds > 0.5, 5000);
     }
 }

@@ -87,8 +87,7 @@ public class QueueTests
         // Moving an earlier item past the current one shifts the current index back.
         await queue.MoveInQueueAsync(0, 3);
         Assert.Equal(2, queue.CurrentIndex);
-        // Removing before the current one shifts it back; removing the current last one moves to
-        // the new last.
+        // Removing before the current one shifts it back.
         await queue.RemoveFromQueueAsync(0);
         Assert.Equal(1, queue.CurrentIndex);
         // The same track queued twice keeps its rows apart in the saved order.
@@ -98,8 +97,12 @@ public class QueueTests
                 await db.QueueItems.OrderBy(q => q.Position).Select(q => q.TrackId).ToArrayAsync());
             Assert.Equal(new[] { 0, 1, 2 }, await db.QueueItems.OrderBy(q => q.Position).Select(q => q.Position).ToArrayAsync());
         }
-        await queue.RemoveFromQueueAsync(2);
+        // Removing the current track makes the one after it, or else the new last one, current.
+        var changes = new List<string?>();
+        queue.CurrentTrackChanged += (_, e) => changes.Add(e.CurrentTrack?.Title);
+        await queue.RemoveFromQueueAsync(1);
         await queue.RemoveFromQueueAsync(1);
         Assert.Equal((0, "Uno"), (queue.CurrentIndex, queue.CurrentTrack?.Title));
+        Assert.Equal(new[] { "Due", "Uno" }, changes);
     }
 }

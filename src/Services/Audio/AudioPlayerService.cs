@@ -284,6 +284,8 @@ public class AudioPlayerService : IAudioPlayerService, IDisposable
             {
                 _positionTimer?.Dispose();
                 _positionTimer = null;
+                // An ended player ignores Play until it is stopped.
+                _instrumentalPlayer?.Stop();
                 _vocalsPlayer?.Stop();
                 SetState(PlaybackState.Stopped);
                 TrackEnded?.Invoke(this, EventArgs.Empty);

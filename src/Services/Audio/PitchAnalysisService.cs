@@ -166,6 +166,9 @@ public class PitchAnalysisService : IPitchAnalysisService, IDisposable
         }
         catch (Exception ex)
         {
+            // The capture that failed to start is released, so a retry does not leak it.
+            (_waveIn as IDisposable)?.Dispose();
+            _waveIn = null;
             _logger.Error(ex, "Errore avvio analisi pitch");
         }
 

@@ -174,6 +174,11 @@ public class PlaybackQueueService : IPlaybackQueueService
                 _currentIndex = _queue.Count - 1;
                 CurrentTrackChanged?.Invoke(this, new CurrentTrackChangedEventArgs(track, _queue[_currentIndex], _currentIndex));
             }
+            else
+            {
+                // The next item has moved up to the current index.
+                CurrentTrackChanged?.Invoke(this, new CurrentTrackChangedEventArgs(track, _queue[_currentIndex], _currentIndex));
+            }
         }
 
         QueueChanged?.Invoke(this, new QueueChangedEventArgs(QueueChangeType.Removed, position));

@@ -54,7 +54,8 @@ public partial class LyricsSearchService : ILyricsSearchService
         try
         {
             // A timeout or HTTP error here is only logged, and the search falls through to the
-            // next strategy. Each request can wait up to the client's 15 s timeout.
+            // next strategy; a cancellation by the caller ends the search in every strategy. Each
+            // request can wait up to the client's 15 s timeout.
             var exactResult = await SearchLrcLibExactAsync(normalizedTitle, normalizedArtist, durationMs, cancellationToken);
             if (exactResult.Found)
             {
@@ -62,7 +63,7 @@ public partial class LyricsSearchService : ILyricsSearchService
                 return AdjustLyricsTiming(exactResult, durationMs);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.Warning(ex, "Errore ricerca LRCLIB exact");
         }
@@ -77,7 +78,7 @@ public partial class LyricsSearchService : ILyricsSearchService
                 return AdjustLyricsTiming(fuzzyResult, durationMs);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.Warning(ex, "Errore ricerca LRCLIB fuzzy");
         }
@@ -108,7 +109,7 @@ public partial class LyricsSearchService : ILyricsSearchService
                         return AdjustLyricsTiming(variantResult, durationMs);
                     }
                 }
-                catch { /* Continua con la prossima variante */ }
+                catch when (!cancellationToken.IsCancellationRequested) { /* Continua con la prossima variante */ }
             }
         }
 
@@ -124,7 +125,7 @@ public partial class LyricsSearchService : ILyricsSearchService
                 return AdjustLyricsTiming(titleOnlyResult, durationMs);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.Warning(ex, "Errore ricerca solo titolo");
         }
@@ -617,8 +618,9 @@ public partial class LyricsSearchService : ILyricsSearchService
         variants.Add(normalized);
         
         // Rimuove "feat.", "ft.", "featuring"
-        var noFeat = System.Text.RegularExpressions.Regex.Replace(title, @"\s*(feat\.?|ft\.?|featuring)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        // Cuts from the joiner word to the end: "Song feat. Someone" gives "Song".
+        var noFeat = System.Text.RegularExpressions.Regex.Replace(title, @"\s*(?<!\w)(feat\.?|ft\.?|featuring)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Cuts from the joiner word to the end: "Song feat. Someone" gives "Song". Only whole
+        // words count, so "Gift Shop" stays whole.
         variants.Add(NormalizeSearchTerm(noFeat));
         
         // Rimuove suffissi dopo il trattino (Remix, Live, Acoustic, ecc.)
@@ -667,8 +669,9 @@ public partial class LyricsSearchService : ILyricsSearchService
         variants.Add(normalized);
         
         // Rimuove "feat.", "ft.", "featuring", "&", "and", "vs.", "with", "x"
-        var noFeat = System.Text.RegularExpressions.Regex.Replace(artist, @"\s*(feat\.?|ft\.?|featuring|&|and|vs\.?|with|x)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        // Cuts from the first joiner to the end: "Simon & Garfunkel" gives "Simon".
+        var noFeat = System.Text.RegularExpressions.Regex.Replace(artist, @"\s*(?<!\w)(feat\.?|ft\.?|featuring|&|and|vs\.?|with|x)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Cuts from the first joiner to the end: "Simon & Garfunkel" gives "Simon". Only whole
+        // words count, so "Max Band" stays whole.
         variants.Add(NormalizeSearchTerm(noFeat));
         
         // Solo la prima parte prima di virgola

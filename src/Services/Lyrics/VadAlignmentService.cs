@@ -610,10 +610,9 @@ public class VadAlignmentService : IForcedAlignmentService
                 var samplesRead = reader.Read(sourceBuffer, 0, sourceBuffer.Length);
                 if (samplesRead == 0) break;
 
-                // Cancellation stops reading but still analyses the frames read so far, so a
-                // cancelled run can return segments from only the start of the track.
-                if (cancellationToken.IsCancellationRequested)
-                    break;
+                // Cancellation ends the analysis, so no result is built from only the start of the
+                // track.
+                cancellationToken.ThrowIfCancellationRequested();
 
                 // Converte a mono 16-bit a 16kHz
                 int bytesRead = ResampleToMono16Bit(sourceBuffer, samplesRead, sourceSampleRate, sourceChannels, SampleRate, buffer);
@@ -844,13 +843,15 @@ public class VadAlignmentService : IForcedAlignmentService
             // Salta metadati
             if (Regex.IsMatch(trimmed, @"^\[[a-z]{2}:")) continue;
 
-            // Estrae timestamp [mm:ss.cs]
-            var match = Regex.Match(trimmed, @"^\[(\d{2}):(\d{2})(?:[:\.](\d{2}))?\](.*)$");
+            // Estrae timestamp [mm:ss.cs] o [mm:ss.mmm]
+            var match = Regex.Match(trimmed, @"^\[(\d{2}):(\d{2})(?:[:\.](\d{2,3}))?\](.*)$");
             if (match.Success)
             {
                 var min = int.Parse(match.Groups[1].Value);
                 var sec = int.Parse(match.Groups[2].Value);
                 var cs = match.Groups[3].Success ? int.Parse(match.Groups[3].Value) : 0;
+                // Three digits are milliseconds; cs * 10 below expects hundredths.
+                if (match.Groups[3].Value.Length == 3) cs /= 10;
                 var text = match.Groups[4].Value.Trim();
 
                 // A timestamp with no text marks an instrumental pause and is dropped, so its time

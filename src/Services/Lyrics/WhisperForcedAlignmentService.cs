@@ -16,6 +16,7 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
 {
     private readonly string _modelPath;
     private readonly string _modelsFolder;
+    private WhisperFactory? _factory;
     private WhisperProcessor? _processor;
     private bool _disposed;
 
@@ -135,6 +136,7 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
         Status = ForcedAlignmentStatus.Processing;
         RaiseProgress("Inizializzazione Whisper...", 0);
 
+        string? wavPath = null;
         try
         {
             // Carica il modello Whisper
@@ -145,7 +147,9 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
                 // The language is auto-detected, so lyrics in any language are transcribed without
                 // configuration. The segment handler is empty because segments are collected from
                 // ProcessAsync below.
-                _processor = WhisperFactory.FromPath(_modelPath)
+                // The factory holds the native model and is kept until Dispose.
+                _factory = WhisperFactory.FromPath(_modelPath);
+                _processor = _factory
                     .CreateBuilder()
                     .WithLanguage("auto") // Rileva automaticamente
                     .WithSegmentEventHandler(segment =>
@@ -155,7 +159,7 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
             }
 
             // Converti in WAV 16kHz se necessario
-            var wavPath = await ConvertToWav16kAsync(vocalTrackPath, cancellationToken);
+            wavPath = await ConvertToWav16kAsync(vocalTrackPath, cancellationToken);
             Log.Information("[WhisperAlign] File audio per trascrizione: {WavPath}", wavPath);
 
             RaiseProgress("Trascrizione audio in corso...", 20);
@@ -212,6 +216,11 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
         catch (Exception ex)
         {
             Log.Error(ex, "[WhisperAlign] Errore durante l'allineamento forzato");
+            // The converted copy is deleted here too, when transcription failed or was cancelled.
+            if (wavPath != null && wavPath != vocalTrackPath && File.Exists(wavPath))
+            {
+                try { File.Delete(wavPath); } catch { }
+            }
             // After a processing error the model is still usable, so the status returns to Ready
             // rather than NotReady.
             Status = ForcedAlignmentStatus.Ready;
@@ -450,6 +459,8 @@ public class WhisperForcedAlignmentService : IForcedAlignmentService, IDisposabl
 
         _processor?.Dispose();
         _processor = null;
+        _factory?.Dispose();
+        _factory = null;
 
         _disposed = true;
     }

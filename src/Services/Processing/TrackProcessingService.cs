@@ -261,11 +261,11 @@ public class TrackProcessingService : ITrackProcessingService
         }
         catch (Exception ex)
         {
-            // The same cancellation token is passed to this save. If the failure was a
-            // cancellation, this save can throw again and the Error status may not be written.
+            // Saved without the cancellation token, so the Error status is written even when the
+            // failure was a cancellation.
             track.ProcessingStatus = DataEntities.TrackProcessingStatus.Error;
             track.ProcessingError = ex.Message;
-            await db.SaveChangesAsync(cancellationToken);
+            await db.SaveChangesAsync(CancellationToken.None);
 
             _logger.Error(ex, "Errore durante l'elaborazione di: {Title}", track.Title);
             ReportProgress(trackId, track.Title, ProcessingStage.Error, 0, ex.Message, true);
@@ -437,10 +437,10 @@ public class TrackProcessingService : ITrackProcessingService
 
             ReportProgress(trackId, track.Title, ProcessingStage.Completed, 100, "Rielaborazione completata");
 
-            // Reports Completed even when no lyrics were found, and reports separation as
-            // successful. The track's own status in the database is not changed by this method.
+            // Reports the track's stored status, which this method does not change, and whether
+            // separated tracks exist.
             TrackProcessed?.Invoke(this, new TrackProcessedEventArgs(
-                trackId, DataEntities.TrackProcessingStatus.Completed, lyricsResult.Found, true));
+                trackId, track.ProcessingStatus, lyricsResult.Found, !string.IsNullOrEmpty(track.InstrumentalPath)));
         }
         catch (Exception ex)
         {
