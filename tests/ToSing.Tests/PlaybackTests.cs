@@ -103,6 +103,11 @@ public class PlaybackTests
         await TestHost.WaitFor(() => player.CurrentTitle == "Uno" && player.IsPlaying);
         await player.PreviousCommand.ExecuteAsync(null);
         Assert.Equal(0, queue.CurrentIndex);
+
+        // Removing the playing track stops it and shows the one that takes its place.
+        await queue.RemoveFromQueueAsync(0);
+        await TestHost.WaitFor(() => player.CurrentTitle == "Due" && !player.IsPlaying, 2000);
+        Assert.Equal(PlaybackState.Stopped, host.Get<IAudioPlayerService>().State);
     }
 
     [AvaloniaFact]

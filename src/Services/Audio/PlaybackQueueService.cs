@@ -163,7 +163,9 @@ public class PlaybackQueueService : IPlaybackQueueService
         }
         else if (position == _currentIndex)
         {
-            // Current track was removed
+            // Current track was removed: its audio stops too, so the player does not go on with a
+            // track that has left the queue.
+            await _audioPlayer.StopAsync();
             if (_queue.Count == 0)
             {
                 _currentIndex = -1;
