@@ -134,7 +134,8 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
     private System.Threading.Timer? _scanTimer;
     private CancellationTokenSource? _cts;
     /// <summary>
-    /// Held for a whole scan, so two scans never insert the same new files.
+    /// Held while a scan reads and writes the library, so two scans never insert the same new
+    /// files; it is released before the new tracks are processed.
     /// </summary>
     private readonly SemaphoreSlim _scanLock = new(1, 1);
     private bool _isRunning;
@@ -251,6 +252,7 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
     public async Task ScanNowAsync(CancellationToken cancellationToken = default)
     {
         await _scanLock.WaitAsync();
+        var locked = true;
         try
         {
             var musicFolder = await _settingsService.GetMusicFolderAsync();
@@ -351,6 +353,8 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
                 processed, newTracks.Count);
 
             // Avvia elaborazione delle nuove tracce
+            _scanLock.Release();
+            locked = false;
             await _processingService.ProcessPendingTracksAsync(cancellationToken);
         }
         catch (Exception ex)
@@ -359,7 +363,8 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
         }
         finally
         {
-            _scanLock.Release();
+            if (locked)
+                _scanLock.Release();
         }
     }
 
