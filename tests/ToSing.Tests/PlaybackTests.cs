@@ -49,6 +49,8 @@ public class PlaybackTests
         await TestHost.WaitFor(() => player.CurrentLyricIndex == 2 && player.CurrentTimeText == "0:04");
         Assert.Equal(new[] { false, false, true }, player.LyricLines.Select(l => l.IsCurrent));
         Assert.InRange(audio.CurrentPosition.TotalSeconds, 4.4, 5.5);
+        // Back to the start, so the track does not end during the steps below.
+        player.ProgressPercent = 0;
 
         player.Volume = 50;
         player.VocalsVolume = 40;
