@@ -171,14 +171,11 @@ public class PlaybackQueueService : IPlaybackQueueService
                 _currentIndex = -1;
                 CurrentTrackChanged?.Invoke(this, new CurrentTrackChangedEventArgs(track, null, -1));
             }
-            else if (_currentIndex >= _queue.Count)
-            {
-                _currentIndex = _queue.Count - 1;
-                CurrentTrackChanged?.Invoke(this, new CurrentTrackChangedEventArgs(track, _queue[_currentIndex], _currentIndex));
-            }
             else
             {
-                // The next item has moved up to the current index.
+                // The next item has moved up to the current index; past the end the new last one
+                // becomes current.
+                _currentIndex = Math.Min(_currentIndex, _queue.Count - 1);
                 CurrentTrackChanged?.Invoke(this, new CurrentTrackChangedEventArgs(track, _queue[_currentIndex], _currentIndex));
             }
         }
