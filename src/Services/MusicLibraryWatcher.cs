@@ -470,8 +470,9 @@ public class MusicLibraryWatcher : IMusicLibraryWatcher, IDisposable
         {
             await using var db = await _dbContextFactory.CreateDbContextAsync();
             
-            // Guards against the periodic scan having inserted the same path in the meantime, but
-            // the check and insert are not atomic, so both can still add it.
+            // Guards against the periodic scan having inserted the same path in the meantime. The
+            // check and insert are not atomic, but the unique index on the path makes the later
+            // save fail, and the error is logged below.
             var existing = await db.Tracks.AnyAsync(t => t.OriginalFilePath == e.FullPath);
             if (!existing)
             {
