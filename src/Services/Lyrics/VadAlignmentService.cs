@@ -114,7 +114,7 @@ public class VadAlignmentService : IForcedAlignmentService
     {
         Log.Information("[VadAlign] Avvio allineamento VAD per: {Path}", vocalTrackPath);
 
-        if (!System.IO.File.Exists(vocalTrackPath))
+        if (!File.Exists(vocalTrackPath))
         {
             return new ForcedAlignmentResult
             {
@@ -148,8 +148,7 @@ public class VadAlignmentService : IForcedAlignmentService
             // Log dettagli segmenti
             LogVoiceSegmentsSummary(voiceSegments);
 
-            // FrameSizeMs is 30, so this reports 30 percent.
-            RaiseProgress("Parsing testi...", FrameSizeMs);
+            RaiseProgress("Parsing testi...", 30);
 
             // Parse LRC
             var lyricsLines = ParsePlainLyrics(plainLyrics);
@@ -168,9 +167,8 @@ public class VadAlignmentService : IForcedAlignmentService
             // === VALIDAZIONE E CORREZIONE TIMESTAMP ===
             // Verifica e corregge i timestamp
             var firstOriginalTime = lyricsLines.FirstOrDefault(l => l.OriginalTimeMs.HasValue);
-            // 1500 matches MinSignificantVoiceMs; this lookup is used only for logging the
-            // expected offset.
-            var firstVoiceSegment = voiceSegments.FirstOrDefault(s => s.EndMs - s.StartMs >= 1500);
+            // This lookup is used only for logging the expected offset.
+            var firstVoiceSegment = voiceSegments.FirstOrDefault(s => s.EndMs - s.StartMs >= MinSignificantVoiceMs);
             var lastOriginalTime = lyricsLines.LastOrDefault(l => l.OriginalTimeMs.HasValue);
 
             if (firstOriginalTime != null && firstVoiceSegment != null)
