@@ -273,21 +273,21 @@ public partial class LyricsSearchService : ILyricsSearchService
         }
 
         // Se non ci sono testi sincronizzati adatti, prendi quelli con durata più vicina
-        var plainLyricsResults = searchResults
+        var plainLyricsMatch = searchResults
             .Where(r => !string.IsNullOrEmpty(r.PlainLyrics))
             .OrderBy(r => Math.Abs(r.Duration - durationSeconds))
             .FirstOrDefault();
 
-        if (plainLyricsResults != null)
+        if (plainLyricsMatch != null)
         {
             _logger.Warning("Nessun testo sincronizzato compatibile, usando testi plain");
             // A record chosen here that also has synced lyrics is still parsed as synced, because
             // ParseLrcLibResponse prefers SyncedLyrics. Its stretch factor was never checked
             // against the 0.90–1.10 range.
-            var parsedResult = ParseLrcLibResponse(plainLyricsResults);
+            var parsedResult = ParseLrcLibResponse(plainLyricsMatch);
             if (parsedResult.Found)
             {
-                parsedResult.OriginalDurationMs = (long)(plainLyricsResults.Duration * 1000);
+                parsedResult.OriginalDurationMs = (long)(plainLyricsMatch.Duration * 1000);
             }
             return parsedResult;
         }
@@ -390,7 +390,7 @@ public partial class LyricsSearchService : ILyricsSearchService
             
             // Crea linee non sincronizzate
             result.Lines = lrcResponse.PlainLyrics.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                .Select((line, _) => new LyricLineData
+                .Select(line => new LyricLineData
                 {
                     Text = line.Trim(),
                     StartTimeMs = 0
@@ -595,10 +595,10 @@ public partial class LyricsSearchService : ILyricsSearchService
             return "";
             
         // Rimuove parentesi e contenuto tra parentesi
-        term = System.Text.RegularExpressions.Regex.Replace(term, @"\s*[\(\[].*?[\)\]]", "");
+        term = Regex.Replace(term, @"\s*[\(\[].*?[\)\]]", "");
         
         // Rimuove caratteri speciali non necessari
-        term = System.Text.RegularExpressions.Regex.Replace(term, @"[^\w\s\-'àèéìòùäëïöü]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        term = Regex.Replace(term, @"[^\w\s\-'àèéìòùäëïöü]", "", RegexOptions.IgnoreCase);
         
         // Rimuove spazi iniziali e finali
         return term.Trim();
@@ -618,19 +618,19 @@ public partial class LyricsSearchService : ILyricsSearchService
         variants.Add(normalized);
         
         // Rimuove "feat.", "ft.", "featuring"
-        var noFeat = System.Text.RegularExpressions.Regex.Replace(title, @"\s*(?<!\w)(feat\.?|ft\.?|featuring)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var noFeat = Regex.Replace(title, @"\s*(?<!\w)(feat\.?|ft\.?|featuring)\s+.*", "", RegexOptions.IgnoreCase);
         // Cuts from the joiner word to the end: "Song feat. Someone" gives "Song". Only whole
         // words count, so "Gift Shop" stays whole.
         variants.Add(NormalizeSearchTerm(noFeat));
         
         // Rimuove suffissi dopo il trattino (Remix, Live, Acoustic, ecc.)
-        var noParens = System.Text.RegularExpressions.Regex.Replace(title, @"\s*[-–]\s*(remix|remaster|live|acoustic|version|edit|radio|extended|original|mix).*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var noSuffix = Regex.Replace(title, @"\s*[-–]\s*(remix|remaster|live|acoustic|version|edit|radio|extended|original|mix).*", "", RegexOptions.IgnoreCase);
         // The cut happens only when a dash is followed by one of these words: "Song - Live at
         // Home" gives "Song".
-        variants.Add(NormalizeSearchTerm(noParens));
+        variants.Add(NormalizeSearchTerm(noSuffix));
         
         // Rimuove l'anno e quanto segue (es. "2011 Remaster")
-        var noYear = System.Text.RegularExpressions.Regex.Replace(title, @"\s*[-–]?\s*\d{4}\s*[-–]?\s*(remaster)?.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var noYear = Regex.Replace(title, @"\s*[-–]?\s*\d{4}\s*[-–]?\s*(remaster)?.*", "", RegexOptions.IgnoreCase);
         // Cuts from the first run of four digits to the end: "Song - 2011 Remaster" gives "Song".
         // A title that starts with four digits becomes empty and is dropped below.
         variants.Add(NormalizeSearchTerm(noYear));
@@ -669,7 +669,7 @@ public partial class LyricsSearchService : ILyricsSearchService
         variants.Add(normalized);
         
         // Rimuove "feat.", "ft.", "featuring", "&", "and", "vs.", "with", "x"
-        var noFeat = System.Text.RegularExpressions.Regex.Replace(artist, @"\s*(?<!\w)(feat\.?|ft\.?|featuring|&|and|vs\.?|with|x)\s+.*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var noFeat = Regex.Replace(artist, @"\s*(?<!\w)(feat\.?|ft\.?|featuring|&|and|vs\.?|with|x)\s+.*", "", RegexOptions.IgnoreCase);
         // Cuts from the first joiner to the end: "Simon & Garfunkel" gives "Simon". Only whole
         // words count, so "Max Band" stays whole.
         variants.Add(NormalizeSearchTerm(noFeat));
