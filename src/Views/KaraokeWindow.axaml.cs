@@ -63,10 +63,10 @@ namespace ToSing.Views
           var child = panel.Children[index];
           if (child == null) return;
 
-          var childPosition = child.TransformToVisual(itemsControl);
-          if (childPosition == null) return;
+          var transform = child.TransformToVisual(itemsControl);
+          if (transform == null) return;
 
-          var targetOffset = childPosition.Value.Transform(new Avalonia.Point(0, 0));
+          var childPosition = transform.Value.Transform(new Avalonia.Point(0, 0));
           var scrollViewer = this.FindControl<ScrollViewer>("LyricsScrollViewer");
           if (scrollViewer == null) return;
 
@@ -75,7 +75,7 @@ namespace ToSing.Views
           double lineHeight = child.Bounds.Height;
           // Centres the line in the viewport. For example, a line at Y 1000 that is 60 high, in a
           // 600 viewport, gives 1000 - 300 + 30 = 730.
-          double targetY = targetOffset.Y - (viewportHeight / 2) + (lineHeight / 2);
+          double targetY = childPosition.Y - (viewportHeight / 2) + (lineHeight / 2);
 
           // Clamped at 0 so lines near the top never produce a negative offset.
           scrollViewer.Offset = new Avalonia.Vector(0, Math.Max(0, targetY));

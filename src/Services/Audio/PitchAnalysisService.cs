@@ -7,11 +7,11 @@ namespace ToSing.Services.Audio;
 /// </summary>
 public class PitchAnalysisService : IPitchAnalysisService, IDisposable
 {
+    private readonly ILogger _logger;
     /// <summary>
     /// The Windows check is made once here, and every public entry point tests it before touching
     /// NAudio types.
     /// </summary>
-    private readonly ILogger _logger;
     private readonly bool _isWindows;
 
     // Audio input
